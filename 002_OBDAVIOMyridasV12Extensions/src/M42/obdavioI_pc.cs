@@ -36,6 +36,44 @@ namespace OBDAVIO.Myridas.V12.Extensions.M42
         public int CurrentRow;
 
         /// <summary>
+        /// Entry point for one price list workbook. Reads the first worksheet into the item price
+        /// lines and returns true; on any failure it returns false and the reason is left in
+        /// Globals.Error for GP_GetErrorMessage. Excel is closed whatever happens.
+        /// </summary>
+        public bool GP_ImportPriceLists(string pFileName)
+        {
+            bool result = false;
+
+            try
+            {
+                Globals.Error = "";
+                this.ColumnNames = new List<string>();
+                this.Columns = new List<int>();
+                _itemPriceLines = new List<ItemPriceLine>();
+
+                _excelApp = new Application();
+                _excelWorkBook = _excelApp.Workbooks.Open(pFileName);
+                _excelWorkSheet = (Worksheet)_excelWorkBook.Worksheets[1];
+                _excelRange = _excelWorkSheet.UsedRange;
+
+                ValidateExcelWorkSheet();
+                BuildItemPriceLineCollection();
+                result = true;
+            }
+            catch (Exception ex)
+            {
+                Globals.Error = Globals.GetError(ex);
+            }
+            finally
+            {
+                if (_excelWorkBook != null) _excelWorkBook.Close(false);
+                if (_excelApp != null) _excelApp.Quit();
+            }
+
+            return result;
+        }
+
+        /// <summary>
         /// Throws when called before the list has been created.
         /// </summary>
         public int GP_NumberOfItemPriceLines()

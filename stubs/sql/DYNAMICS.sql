@@ -1,0 +1,2 @@
+-- GP's system database DYNAMICS: the columns that the project reads.
+CREATE TABLE SY01500 (INTERID CHAR(5) NOT NULL, CMPANYID SMALLINT NOT NULL, CMPNYNAM CHAR(64) NOT NULL);
