@@ -79,8 +79,6 @@ namespace SqlServer
                         Send();
                         return;
                     }
-                    else if (type == 0x06)
-                        Done(0xFD, 0x20, 0, 0);
                     else if (type == 0x01 || type == 0x03)
                     {
                         // A pooled connection is reset to the database it logged in to.
@@ -198,8 +196,7 @@ namespace SqlServer
         void Call(BinaryReader r)
         {
             ushort nameLength = r.ReadUInt16();
-            string procedure = nameLength == 0xFFFF ? (r.ReadUInt16() == 10 ? "sp_executesql" : "") : Encoding.Unicode.GetString(r.ReadBytes(nameLength * 2));
-            r.ReadUInt16();
+            r.ReadBytes(nameLength == 0xFFFF ? 4 : nameLength * 2 + 2);
             Dictionary<string, object> parameters = new Dictionary<string, object>();
             string sql = null;
             for (int i = 0; r.BaseStream.Position < r.BaseStream.Length; i++)
@@ -212,13 +209,7 @@ namespace SqlServer
                 else if (i > 1)
                     parameters[name] = value;
             }
-            if (procedure.ToLowerInvariant() != "sp_executesql")
-            {
-                Error(2812, string.Format("Could not find stored procedure '{0}'.", procedure));
-                Done(0xFE, 0x02, 0, 0);
-            }
-            else
-                Execute(sql, parameters, 0xFE);
+            Execute(sql, parameters, 0xFE);
         }
 
         static object Value(BinaryReader r)
@@ -270,10 +261,9 @@ namespace SqlServer
                     if (b.Length == 0)
                         return null;
                     if (type == 0x6D)
-                        return b.Length == 4 ? BitConverter.ToSingle(b) : BitConverter.ToDouble(b);
+                        return BitConverter.ToDouble(b);
                     if (type == 0x6F)
-                        return (b.Length == 4 ? BaseDate.AddDays(BitConverter.ToUInt16(b)).AddMinutes(BitConverter.ToUInt16(b, 2))
-                            : BaseDate.AddDays(BitConverter.ToInt32(b)).AddMilliseconds(BitConverter.ToUInt32(b, 4) / 0.3)).ToString("yyyy-MM-dd HH:mm:ss.fff");
+                        return BaseDate.AddDays(BitConverter.ToInt32(b)).AddMilliseconds(BitConverter.ToUInt32(b, 4) / 0.3).ToString("yyyy-MM-dd HH:mm:ss.fff");
                     return b.Length == 1 ? b[0] : b.Length == 2 ? BitConverter.ToInt16(b) : b.Length == 4 ? BitConverter.ToInt32(b) : BitConverter.ToInt64(b);
             }
             throw new NotSupportedException(string.Format("Parameter type 0x{0:X2} is not supported.", type));
