@@ -65,7 +65,7 @@ public class ExtensionsTests
     }
 
     [Fact]
-    public void ImportFailsWithoutVendorSiteOrNumberingAndWritesNothing()
+    public void ImportFailsOnVendorSiteCustomerOrNumberingAndWritesNothing()
     {
         PurchaseOrder("TWO", "PO3", "");
         SOPImport import = new SOPImport();
@@ -73,6 +73,11 @@ public class ExtensionsTests
 
         Assert.False(import.GP_SOPImport("PO3", "V9", "B1", "000-4100-00", "2026-12-13", "TWO", GP.DSN, "sa", "pw"));
         Assert.Equal("Unable to locate IST details for Vendor ID V9.", import.GP_GetErrorMessage());
+
+        // A line to another site's customer: eConnect refuses the whole order.
+        GP.Sql("TWO", "INSERT INTO POP10110 VALUES ('PO3', 4, 1, 'ITEM-D', 'MAIN', 1, 0, 'EACH', 'AIR', '')");
+        Assert.False(import.GP_SOPImport("PO3", "V1", "B1", "000-4100-00", "2026-12-13", "TWO", GP.DSN, "sa", "pw"));
+        Assert.Equal("Line item ITEM-D: the customer differs from the document's customer.", import.GP_GetErrorMessage());
 
         GP.Sql("TWO", "DELETE FROM obdavioSOPTB00029_IST_Sites WHERE LOCNCODE = 'NORTH'");
         Assert.False(import.GP_SOPImport("PO3", "V1", "B1", "000-4100-00", "2026-12-13", "TWO", GP.DSN, "sa", "pw"));
