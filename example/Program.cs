@@ -38,6 +38,8 @@ class Program
                 break;
             case "sqlconn":
                 SqlConnection sqlconn = obdavioSQLMGPConnection.GetDynamics10SqlConn(args[1], args[2], args[3], args.Length > 4 ? args[4] : null);
+                if (sqlconn == null)
+                    throw new ApplicationException("The Dynamics GP Login failed");
                 sqlconn.Open();
                 Console.WriteLine(sqlconn.Database);
                 break;

@@ -108,7 +108,7 @@ public class ExtensionsTests
     public void PriceListIsReadFromTheWorkbook()
     {
         string file = Workbook(Headers, new object[] { "Each", null, "100XLG", "RETAIL", "Each", 19.95, "Z-US$", 1 },
-            new object[8], new object[] { "Box", 100, "128 SDRAM", "RETAIL", "Box", 250, "Z-US$", 2 });
+            new object[8], new object[] { null, 100, "128 SDRAM", "RETAIL", "Box", 250, "Z-US$", 2 });
         ImportPriceLists prices = new ImportPriceLists();
 
         Assert.True(prices.GP_ImportPriceLists(file), prices.GP_GetErrorMessage());
@@ -117,7 +117,7 @@ public class ExtensionsTests
         Assert.Equal("2 100XLG Z-US$ RETAIL Each 1 0 19.95 Each", string.Join(" ", prices.IPL_ExcelRowNumber, prices.IPL_ItemNumber, prices.IPL_CurrencyID,
             prices.IPL_PriceLevel, prices.IPL_UOfM, prices.IPL_PriceType, prices.IPL_ToQty, prices.IPL_Price, prices.IPL_BaseOnUOfM));
         Assert.True(prices.GP_GetItemPriceLine(1));
-        Assert.Equal("4", prices.IPL_ExcelRowNumber);
+        Assert.Equal("4 ", prices.IPL_ExcelRowNumber + " " + prices.IPL_BaseOnUOfM);
         Assert.False(prices.GP_GetItemPriceLine(2));
     }
 
@@ -137,5 +137,8 @@ public class ExtensionsTests
     public void VersionIsTheEntryAssemblysVersion()
     {
         Assert.Equal(Assembly.GetEntryAssembly().GetName().Version.ToString(), new General().GP_GetVersionNo());
+
+        Assembly.SetEntryAssembly(null);
+        Assert.Equal(typeof(General).Assembly.GetName().Version.ToString(), new General().GP_GetVersionNo());
     }
 }

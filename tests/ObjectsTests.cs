@@ -83,8 +83,7 @@ public class ObjectsTests
         Dynamics.Globals.UserId.Value = "sa";
         Assert.Equal("The Dynamics GP Login failed", Assert.Throws<ApplicationException>(() => Dynamics10ODBC.GetDynamics10Connection("TWO")).Message);
 
-        SqlConnection conn = obdavioSQLMGPConnection.GetDynamics10SqlConn("NONE", "sa", "pw", "TWO");
-        Assert.Throws<SqlException>(() => conn.Open());
+        Assert.Null(obdavioSQLMGPConnection.GetDynamics10SqlConn("NONE", "sa", "pw", "TWO"));
     }
 
     [Fact]

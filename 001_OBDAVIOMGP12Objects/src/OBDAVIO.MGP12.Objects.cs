@@ -27,10 +27,10 @@ namespace OBDAVIO.MGP12.Objects
             string strsql = string.Format("SELECT CMPANYID, CMPNYNAM FROM SY01500 WHERE INTERID = '{0}'", InternalCompanyID.Trim().Replace("'", "''"));
 
             Server s = obdavioSQLSMOConnection.ConnectToSQLServer(ConnectionString);
-            DataSet ds = s.Databases["DYNAMICS"].ExecuteWithResults(strsql);
 
             try
             {
+                DataSet ds = s.Databases["DYNAMICS"].ExecuteWithResults(strsql);
                 using (ds)
                 {
                     // If no company matches, the object keeps its defaults: empty ID and name, and
@@ -59,10 +59,10 @@ namespace OBDAVIO.MGP12.Objects
             string strsql = string.Format("SELECT INTERID, CMPNYNAM FROM SY01500 WHERE CMPANYID = {0}", CompanyID);
 
             Server s = obdavioSQLSMOConnection.ConnectToSQLServer(ConnectionString);
-            DataSet ds = s.Databases["DYNAMICS"].ExecuteWithResults(strsql);
 
             try
             {
+                DataSet ds = s.Databases["DYNAMICS"].ExecuteWithResults(strsql);
                 using (ds)
                 {
                     if (ds == null || ds.Tables[0].Rows.Count == 0)
@@ -111,10 +111,10 @@ namespace OBDAVIO.MGP12.Objects
             string strsql = "SELECT INTERID, CMPANYID, CMPNYNAM FROM SY01500";
 
             Server s = obdavioSQLSMOConnection.ConnectToSQLServer(ConnectionString);
-            DataSet ds = s.Databases["DYNAMICS"].ExecuteWithResults(strsql);
 
             try
             {
+                DataSet ds = s.Databases["DYNAMICS"].ExecuteWithResults(strsql);
                 using (ds)
                 {
                     if (ds == null || ds.Tables[0].Rows.Count == 0)
@@ -157,7 +157,8 @@ namespace OBDAVIO.SQL.ODBC
         private static OdbcConnection _conn;
 
         /// <summary>
-        /// Startup and Init run once per application domain, when the type is first used.
+        /// Init runs once per application domain, when the type is first used. Each call starts the
+        /// library again, as it shuts it down before it returns.
         /// </summary>
         static Dynamics10ODBC()
         {
@@ -178,6 +179,7 @@ namespace OBDAVIO.SQL.ODBC
         /// </summary>
         public static OdbcConnection GetDynamics10Connection(string DatabaseInterID)
         {
+            Microsoft.Dexterity.GPConnection.Startup();
 
             // A null ID selects the company that is open in the running GP session.
             if( DatabaseInterID != null)
@@ -229,8 +231,8 @@ namespace OBDAVIO.SQL
     public class obdavioSQLMGPConnection
     {
         /// <summary>
-        /// Returns null on any exception, including a failed login. The returned connection is
-        /// closed.
+        /// Returns null on any exception, including a failed login, after shutting the library down.
+        /// The returned connection is closed.
         /// </summary>
         public static SqlConnection GetDynamics10SqlConn( string DSN, string UserID, string Password, string Company)
         {
@@ -247,6 +249,8 @@ namespace OBDAVIO.SQL
                     sqlconn.ConnectionString = string.Format("INITIAL CATALOG={0}", Company);
 
                 GPConnect.Connect(sqlconn, DSN, UserID, Password);
+                if (GPConnect.ReturnCode != 1)
+                    throw new ApplicationException("The Dynamics GP Login failed");
                 sqlconn.Close();
 
                 Microsoft.Dexterity.GPConnection.Shutdown();
@@ -255,6 +259,7 @@ namespace OBDAVIO.SQL
             }
             catch(Exception)
             {
+                Microsoft.Dexterity.GPConnection.Shutdown();
                 return null;
             }
         }

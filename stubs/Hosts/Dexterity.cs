@@ -1,6 +1,6 @@
 // Stand-in for the Dynamics GP connection library (Microsoft.Dexterity.GPConnection) and the running
 // GP session's globals. It is GP's sign-in, so it is not rebuilt: Init checks nothing, and Connect
-// fills the connection from the ODBC DSN file and logs in by opening it.
+// fills the connection from the ODBC DSN file and logs in by opening it, between Startup and Shutdown.
 using System;
 using System.Data.Common;
 using System.Data.SqlClient;
@@ -12,13 +12,16 @@ namespace Microsoft.Dexterity
     public class GPConnection
     {
         public int ReturnCode;
+        static bool _started;
 
         public static void Startup()
         {
+            _started = true;
         }
 
         public static void Shutdown()
         {
+            _started = false;
         }
 
         public void Init(string pProduct, string pKey)
@@ -26,13 +29,15 @@ namespace Microsoft.Dexterity
         }
 
         /// <summary>
-        /// ReturnCode 1: logged in; 2: blank user, unknown DSN or login refused; 131072: anything else.
+        /// ReturnCode 1: logged in; 2: blank user, unknown DSN or login refused; 131072: not started or anything else.
         /// </summary>
         public void Connect(DbConnection pConnection, string pDataSourceName, string pUserID, string pPassword)
         {
             try
             {
                 Match dsn = Regex.Match(File.ReadAllText(DsnFile()), @"^\s*\[" + Regex.Escape(pDataSourceName) + @"\]([^\[]*)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                if (!_started)
+                    throw new InvalidOperationException("Startup has not been called");
                 if (pUserID == null || pUserID.Trim().Length == 0 || !dsn.Success)
                 {
                     ReturnCode = 2;

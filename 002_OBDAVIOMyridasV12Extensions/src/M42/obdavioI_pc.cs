@@ -206,7 +206,7 @@ namespace OBDAVIO.Myridas.V12.Extensions.M42
                 itemPriceLine.PriceType = Convert.ToInt16(this.GetCellValue(i, "Price Type", (int)0));
                 itemPriceLine.ToQty = Convert.ToDecimal(this.GetCellValue(i, "To QTY", (int)0));
                 itemPriceLine.Price = Convert.ToDecimal(this.GetCellValue(i, "U Of M Price", (int)0));                                    
-                itemPriceLine.BaseOnUOfM = this.GetCellValue(i, "Base On U Of M", (int)0);
+                itemPriceLine.BaseOnUOfM = this.GetCellValue(i, "Base On U Of M", "");
 
                 this.CurrentColumn = null;
 
