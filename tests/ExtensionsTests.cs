@@ -136,9 +136,18 @@ public class ExtensionsTests
     [Fact]
     public void VersionIsTheEntryAssemblysVersion()
     {
-        Assert.Equal(Assembly.GetEntryAssembly().GetName().Version.ToString(), new General().GP_GetVersionNo());
+        Assembly entry = Assembly.GetEntryAssembly();
+        Assert.Equal(entry.GetName().Version.ToString(), new General().GP_GetVersionNo());
 
+        // Under GP, an unmanaged host, there is no entry assembly.
         Assembly.SetEntryAssembly(null);
-        Assert.Equal(typeof(General).Assembly.GetName().Version.ToString(), new General().GP_GetVersionNo());
+        try
+        {
+            Assert.Equal(typeof(General).Assembly.GetName().Version.ToString(), new General().GP_GetVersionNo());
+        }
+        finally
+        {
+            Assembly.SetEntryAssembly(entry);
+        }
     }
 }
