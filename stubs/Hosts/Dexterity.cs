@@ -35,9 +35,9 @@ namespace Microsoft.Dexterity
         {
             try
             {
-                Match dsn = Regex.Match(File.ReadAllText(DsnFile()), @"^\s*\[" + Regex.Escape(pDataSourceName) + @"\]([^\[]*)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
                 if (!_started)
                     throw new InvalidOperationException("Startup has not been called");
+                Match dsn = Regex.Match(File.ReadAllText(DsnFile()), @"^\s*\[" + Regex.Escape(pDataSourceName) + @"\]([^\[]*)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
                 if (pUserID == null || pUserID.Trim().Length == 0 || !dsn.Success)
                 {
                     ReturnCode = 2;
