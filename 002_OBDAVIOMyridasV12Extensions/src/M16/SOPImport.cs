@@ -175,7 +175,7 @@ namespace OBDAVIO.Myridas.V12.Extensions.M16
                         lineItem.DOCID = SOPHeader.DOCID;
 
                         // Allow Econnect to realign batches
-                        lineItem.AutoAssignBin = (short)1;
+                        lineItem.AutoAssignBin = 1;
 
                         // Our date calc
                         lineItem.DOCDATE = SOPHeader.DOCDATE;
@@ -317,7 +317,7 @@ namespace OBDAVIO.Myridas.V12.Extensions.M16
         {
             string strSQL = "SELECT * FROM dbo.obdavioSOPTB00029_IST_Sites WHERE VENDORID = @piST_VendorID";
             List<SqlParameter> sqlParams = new List<SqlParameter>();
-            sqlParams.Add(new SqlParameter("@piST_VendorID", SqlDbType.VarChar, 15)); sqlParams[sqlParams.Count - 1].Value = pVendorID; ;
+            sqlParams.Add(new SqlParameter("@piST_VendorID", SqlDbType.VarChar, 15)); sqlParams[sqlParams.Count - 1].Value = pVendorID;
             return DataAccess.GetDataRow(strSQL, sqlParams);
         }
 
@@ -329,7 +329,7 @@ namespace OBDAVIO.Myridas.V12.Extensions.M16
                 try
                 {
                     // Increment takes the next number from the counter for this document ID.
-                    pSOPHeader.SOPNUMBE = eConSOPNmbr.GetNextSOPNumber(IncrementDecrement.Increment, pSOPHeader.DOCID, (SopType)pSOPHeader.SOPTYPE, Globals.EDIConnectionString);	// to be incremented	// Document ID
+                    pSOPHeader.SOPNUMBE = eConSOPNmbr.GetNextSOPNumber(IncrementDecrement.Increment, pSOPHeader.DOCID, (SopType)pSOPHeader.SOPTYPE, Globals.EDIConnectionString);
                 }
                 catch (Exception ex)
                 {

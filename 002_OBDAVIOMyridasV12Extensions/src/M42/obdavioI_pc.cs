@@ -172,8 +172,8 @@ namespace OBDAVIO.Myridas.V12.Extensions.M42
             {
                 try
                 {
-                    string iterator = (_excelRange.Cells[1, i] as Range).Value2.ToString();
-                    if (iterator.ToUpper() == pColumnName.ToUpper())
+                    string header = (_excelRange.Cells[1, i] as Range).Value2.ToString();
+                    if (header.ToUpper() == pColumnName.ToUpper())
                     {
                         return i;
                     }
@@ -203,9 +203,9 @@ namespace OBDAVIO.Myridas.V12.Extensions.M42
                 itemPriceLine.PriceLevel = this.GetCellValue(i, "PriceLevel", "");
                 itemPriceLine.UOfM = this.GetCellValue(i, "U Of M", "");
                 // An empty cell becomes 0. Text that is not a number throws here.
-                itemPriceLine.PriceType = Convert.ToInt16(this.GetCellValue(i, "Price Type", (int)0));
-                itemPriceLine.ToQty = Convert.ToDecimal(this.GetCellValue(i, "To QTY", (int)0));
-                itemPriceLine.Price = Convert.ToDecimal(this.GetCellValue(i, "U Of M Price", (int)0));                                    
+                itemPriceLine.PriceType = Convert.ToInt16(this.GetCellValue(i, "Price Type", 0));
+                itemPriceLine.ToQty = Convert.ToDecimal(this.GetCellValue(i, "To QTY", 0));
+                itemPriceLine.Price = Convert.ToDecimal(this.GetCellValue(i, "U Of M Price", 0));
                 itemPriceLine.BaseOnUOfM = this.GetCellValue(i, "Base On U Of M", "");
 
                 this.CurrentColumn = null;
