@@ -11,11 +11,7 @@ namespace OBDAVIO.Myridas.V12.Extensions.M00
         /// </summary>
         public string GP_GetVersionNo()
         {
-            Assembly _thisAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-            AssemblyName _thisAssemblyName = _thisAssembly.GetName();
-            Version _thisVersion = _thisAssemblyName.Version;
-
-            return _thisVersion.ToString();
+            return (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version.ToString();
         }
     }
 }
