@@ -148,7 +148,7 @@ namespace OBDAVIO.SQL.ODBC
     /// </summary>
     public class Dynamics10ODBC
     {
-        private const int ReturnCodeSuccess = 1;
+        internal const int ReturnCodeSuccess = 1;
         private const int ReturnCodeLoginError = 2;
         private const int ReturnCodePasswordExpired = 65536;
         private const int ReturnCodeExceptionCaught = 131072;
@@ -249,7 +249,7 @@ namespace OBDAVIO.SQL
                     sqlconn.ConnectionString = string.Format("INITIAL CATALOG={0}", Company);
 
                 GPConnect.Connect(sqlconn, DSN, UserID, Password);
-                if (GPConnect.ReturnCode != 1)
+                if (GPConnect.ReturnCode != Dynamics10ODBC.ReturnCodeSuccess)
                     throw new ApplicationException("The Dynamics GP Login failed");
                 sqlconn.Close();
 
